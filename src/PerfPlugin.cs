@@ -166,7 +166,7 @@ namespace TALRONOR.Perf
             // AccessTools can return null when no method matches, so a missing method counts as
             // not patched.
             if (method == null) return false;
-            Patches info = Harmony.GetPatchInfo(method);
+            HarmonyLib.Patches info = Harmony.GetPatchInfo(method);
             // Owners lists the Harmony ids of all patches, so patches from other mods on the same
             // method do not count.
             return info != null && info.Owners.Contains("talronor.perf");

@@ -19,6 +19,9 @@ namespace TALRONOR.Perf.Logic
         public double P99Ms;
         public double Low1Fps;   // FPS del 1% de frames más lentos
         public double Low01Fps;  // FPS del 0,1% de frames más lentos
+        /// <summary>
+        /// Over33 and Over50 count frames slower than 33 and 50 ms.
+        /// </summary>
         public int Over33;       // frames que han tardado > 33 ms (<30 FPS)
         public int Over50;       // frames que han tardado > 50 ms (<20 FPS)
         public double WorstMs;

@@ -4,6 +4,7 @@ namespace TALRONOR.Perf.Logic
     public enum Direction { Up, Down, Left, Right }
 
     /// <summary>Grafo de navegación por mando de una fila de botones.</summary>
+    /// <remarks>Get and Set pair a node with a neighbour in each Direction.</remarks>
     public interface INavGraph<T> where T : class
     {
         T Get(T self, Direction direction);

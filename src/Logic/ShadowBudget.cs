@@ -6,7 +6,7 @@ namespace TALRONOR.Perf.Logic
     public enum PointShadowQuality
     {
         /// <summary>Resolución vanilla a cualquier distancia.</summary>
-        Full,
+        Vanilla,
         /// <summary>Hasta 8 m resolución vanilla, hasta 15 m 512, el resto
         /// 256.</summary>
         Balanced,
@@ -15,6 +15,8 @@ namespace TALRONOR.Perf.Logic
     }
 
     /// <summary>Luz puntual candidata a proyectar sombra en este frame.</summary>
+    /// <remarks>ContainsViewer, LineOfSight and InView are filled in per light for the shadow
+    /// quality choice.</remarks>
     public struct ShadowCandidate
     {
         public int Id;
@@ -23,7 +25,7 @@ namespace TALRONOR.Perf.Logic
         /// <summary>Alcance de la luz en metros.</summary>
         public float Range;
         /// <summary>El jugador está dentro del radio de la luz.</summary>
-        public bool ContainsViewer;
+        public bool ContainsViewer;     // la cámara está dentro del rango de la luz
         /// <summary>Dentro del campo visual.</summary>
         public bool InView;
         /// <summary>Sin tejado/pared entre la cámara y la luz.

@@ -53,7 +53,7 @@ namespace TALRONOR.Perf.Runtime
             get
             {
                 if (_plan == null) return string.Empty;
-                string phase = _plan.Phase == BenchPhase.WaitSpawn ? "esperando a que todo cargue"
+                string phase = _plan.Phase == BenchPhase.Settle ? "esperando a que todo cargue"
                     : _plan.Phase == BenchPhase.Warmup ? "calentando" : "midiendo";
                 return PerfLocalization.T("talronor_perf_hud_bench", _point.Name + (string.IsNullOrEmpty(_label) ? string.Empty : " " + _label), phase, _plan.PhaseTime.ToString("0", CultureInfo.InvariantCulture));
             }

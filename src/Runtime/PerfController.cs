@@ -240,11 +240,11 @@ namespace TALRONOR.Perf.Runtime
             sb.AppendLine(PerfLocalization.T("talronor_perf_hud_cpu",
                 Ms(Counters.CpuMainMs, na), Ms(Counters.CpuRenderMs, na), Ms(Counters.GpuMs, na)));
             sb.AppendLine(PerfLocalization.T("talronor_perf_hud_draw",
-                Num(Counters[PerfMetricKind.Batches], na), Num(Counters[PerfMetricKind.SetPassCalls], na),
-                Num(Counters[PerfMetricKind.Triangles], na), Big(Counters[PerfMetricKind.Vertices], na),
-                Num(Counters[PerfMetricKind.Drawcalls], na),
-                double.IsNaN(Counters[PerfMetricKind.SystemMemory])
-                    ? na : Counters[PerfMetricKind.SystemMemory].ToString("0", ci) + " KB"));
+                Num(Counters[0], na), Num(Counters[1], na),
+                Num(Counters[2], na), Big(Counters[3], na),
+                Num(Counters[4], na),
+                double.IsNaN(Counters[5])
+                    ? na : Counters[5].ToString("0", ci) + " KB"));
             var zn = ZNetScene.instance;
             sb.AppendLine(PerfLocalization.T("talronor_perf_hud_scene",
                 WearNTear.GetAllInstances().Count, zn != null ? zn.m_instances.Count : 0,

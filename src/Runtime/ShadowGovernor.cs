@@ -36,7 +36,7 @@ namespace TALRONOR.Perf.Runtime
 
         public bool Active =>
             PerfPlugin.On
-            && (PerfPlugin.PointShadowBudget.Value >= 0 || PerfPlugin.PointShadowResolution.Value != PointShadowQuality.MatchVanilla);
+            && (PerfPlugin.PointShadowBudget.Value >= 0 || PerfPlugin.PointShadowResolution.Value != PointShadowQuality.Vanilla);
 
         public void Invalidate()
         {

@@ -18,7 +18,7 @@ namespace TALRONOR.Perf.Runtime;
 internal sealed class SystemProfiler
 {
     /// <summary>
-    /// Its own Harmony id, so UnpatchSelf in Stop removes only the timing patches and not the
+    /// Its own Harmony id, so UnpatchAll(Id) in Stop removes only the timing patches and not the
     /// plugin's other patches.
     /// </summary>
     private readonly Harmony _harmony = new Harmony("talronor.perf.prof");
@@ -135,7 +135,7 @@ internal sealed class SystemProfiler
         try
         {
             // Keys and entries stay after this, so the last window can still be reported.
-            _harmony.UnpatchSelf();
+            _harmony.UnpatchAll(_harmony.Id);
         }
         catch (Exception e)
         {
