@@ -217,6 +217,7 @@ namespace TALRONOR.Perf.Example
         {
             string[] w = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
             if (w.Length == 0) return;
+            ZInput.instance.m_lastInput = DateTime.Now;
             switch (w[0])
             {
                 case "key":

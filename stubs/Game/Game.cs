@@ -112,7 +112,7 @@ public sealed class ZInput
     public static ZInput instance;
     private readonly HashSet<KeyCode> m_keys = new HashSet<KeyCode>();
     private int m_frame = -1;
-    private DateTime m_lastInput = DateTime.Now;
+    public DateTime m_lastInput = DateTime.Now;
 
     public void Press(params KeyCode[] keys)
     {
