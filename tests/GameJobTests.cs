@@ -70,6 +70,8 @@ namespace TALRONOR.Perf.Tests
             Assert.Equal((rows[5], rows[6]), (row.navigation.selectOnUp, row.navigation.selectOnLeft));
             Assert.Equal((row, row), (rows[5].navigation.selectOnDown, rows[6].navigation.selectOnRight));
             Assert.Empty(row.GetComponentsInChildren<Localize>(true));
+            Assert.Empty(row.GetComponentsInChildren<UIGamePad>(true));
+            Assert.NotNull(rows[0].GetComponent<UIGamePad>().m_hint);
             Assert.Equal("$talronor_perf_settings_tip", row.GetComponent<SettingsTooltip>().m_text);
             Host.Do("click 7");
             Host.Do("ok");

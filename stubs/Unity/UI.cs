@@ -28,7 +28,6 @@ namespace UnityEngine
 
 namespace UnityEngine.Events
 {
-    public delegate void UnityAction();
     public delegate void UnityAction<T0>(T0 arg0);
     public enum UnityEventCallState { Off, EditorAndRuntime, RuntimeOnly }
 
@@ -36,7 +35,6 @@ namespace UnityEngine.Events
     {
         protected List<Delegate> m_persistent = new List<Delegate>();
         protected List<UnityEventCallState> m_states = new List<UnityEventCallState>();
-        protected List<Delegate> m_runtime = new List<Delegate>();
 
         public int GetPersistentEventCount() => m_persistent.Count;
         public void SetPersistentListenerState(int index, UnityEventCallState state) => m_states[index] = state;
@@ -45,27 +43,21 @@ namespace UnityEngine.Events
         public void AddPersistentListener(Delegate call) { m_persistent.Add(call); m_states.Add(UnityEventCallState.RuntimeOnly); }
 
         protected IEnumerable<Delegate> Calls() =>
-            m_persistent.Where((d, i) => m_states[i] != UnityEventCallState.Off).Concat(m_runtime).ToList();
+            m_persistent.Where((d, i) => m_states[i] != UnityEventCallState.Off).ToList();
 
         internal UnityEventBase Copy()
         {
             var copy = (UnityEventBase)MemberwiseClone();
             copy.m_persistent = new List<Delegate>(m_persistent);
             copy.m_states = new List<UnityEventCallState>(m_states);
-            copy.m_runtime = new List<Delegate>();
             return copy;
         }
     }
 
-    public class UnityEvent : UnityEventBase
-    {
-        public void AddListener(UnityAction call) => m_runtime.Add(call);
-        public void Invoke() { foreach (UnityAction a in Calls()) a(); }
-    }
+    public class UnityEvent : UnityEventBase { }
 
     public class UnityEvent<T0> : UnityEventBase
     {
-        public void AddListener(UnityAction<T0> call) => m_runtime.Add(call);
         public void Invoke(T0 arg0) { foreach (UnityAction<T0> a in Calls()) a(arg0); }
     }
 }
