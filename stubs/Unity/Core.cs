@@ -324,13 +324,13 @@ namespace UnityEngine
         public static GameObject Clone(GameObject source)
         {
             var map = new Dictionary<Object, Object>();
-            var pairs = new List<(Component from, Component to)>();
-            GameObject root = Copy(source, null, map, pairs);
-            foreach (var (from, to) in pairs) Remap(to, map);
+            var copies = new List<Component>();
+            GameObject root = Copy(source, null, map, copies);
+            foreach (Component copy in copies) Remap(copy, map);
             return root;
         }
 
-        private static GameObject Copy(GameObject source, Transform parent, Dictionary<Object, Object> map, List<(Component, Component)> pairs)
+        private static GameObject Copy(GameObject source, Transform parent, Dictionary<Object, Object> map, List<Component> copies)
         {
             var go = new GameObject(source);
             map[source] = go;
@@ -349,9 +349,9 @@ namespace UnityEngine
                 copy.gameObject = go;
                 go.m_components.Add(copy);
                 map[c] = copy;
-                pairs.Add((c, copy));
+                copies.Add(copy);
             }
-            foreach (Transform child in source.transform.m_children) Copy(child.gameObject, t, map, pairs);
+            foreach (Transform child in source.transform.m_children) Copy(child.gameObject, t, map, copies);
             return go;
         }
 
@@ -359,10 +359,10 @@ namespace UnityEngine
         {
             for (Type t = target.GetType(); t != null && t != typeof(Component) && t != typeof(object); t = t.BaseType)
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    f.SetValue(target, Value(f.GetValue(target), f.FieldType, map));
+                    f.SetValue(target, Value(f.GetValue(target), map));
         }
 
-        private static object Value(object v, Type declared, Dictionary<Object, Object> map)
+        private static object Value(object v, Dictionary<Object, Object> map)
         {
             switch (v)
             {
@@ -371,18 +371,18 @@ namespace UnityEngine
                 case Events.UnityEventBase e: return e.Copy();
                 case Array a when typeof(Object).IsAssignableFrom(a.GetType().GetElementType()):
                     var arr = (Array)a.Clone();
-                    for (int i = 0; i < arr.Length; i++) arr.SetValue(Value(arr.GetValue(i), typeof(Object), map), i);
+                    for (int i = 0; i < arr.Length; i++) arr.SetValue(Value(arr.GetValue(i), map), i);
                     return arr;
                 case IList list when v.GetType().IsGenericType:
                     var l = (IList)Activator.CreateInstance(v.GetType());
-                    foreach (object item in list) l.Add(Value(item, typeof(object), map));
+                    foreach (object item in list) l.Add(Value(item, map));
                     return l;
             }
             Type type = v.GetType();
             if (type.IsValueType && !type.IsPrimitive && !type.IsEnum && type.Namespace != null && type.Namespace.StartsWith("UnityEngine"))
             {
                 foreach (FieldInfo f in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
-                    if (!f.FieldType.IsPrimitive) f.SetValue(v, Value(f.GetValue(v), f.FieldType, map));
+                    if (!f.FieldType.IsPrimitive) f.SetValue(v, Value(f.GetValue(v), map));
             }
             return v;
         }
