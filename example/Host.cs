@@ -62,7 +62,7 @@ namespace TALRONOR.Perf.Example
             // What the game still has to create around the player.
             var rnd = new System.Random(7);
             string[] kinds = { "wood_wall", "wood_floor", "Wood" };
-            for (int i = 0; i < 600; i++)
+            for (int i = 0; i < 3000; i++)
                 scene.m_tempCurrentObjects2.Add(new ZDO { m_prefab = kinds[i % 3], m_position = new Vector3(rnd.Next(-60, 60), 0f, rnd.Next(-60, 60)) });
 
             BuildSettings(true);

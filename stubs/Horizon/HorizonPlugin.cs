@@ -9,7 +9,7 @@ using UnityEngine;
 
 namespace TALRONOR.Horizon
 {
-    [BepInPlugin("talronor.horizon", "TELDEBEX Horizons", "0.3.0")]
+    [BepInPlugin("talronor.horizon", "talronor.horizon", "0.3.0")]
     public sealed class HorizonPlugin : BaseUnityPlugin
     {
         public static ConfigEntry<bool> Enabled, Adaptive;
