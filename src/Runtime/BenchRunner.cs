@@ -139,12 +139,13 @@ namespace TALRONOR.Perf.Runtime
             // Dejar fijo el modo adaptativo de Horizon durante la medición, para que no cambie la calidad a media corrida.
             _horizon.SetTemp("Adaptive", false);
             string dir = Path.Combine(PerfPlugin.DataDir, "bench");
-            Directory.CreateDirectory(dir);
             string file = Safe(point.Name) + (string.IsNullOrEmpty(_label) ? string.Empty : "_" + Safe(_label))
                 + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss", CultureInfo.InvariantCulture) + ".csv";
             // The timestamp in the name keeps repeated runs from overwriting each other; the false
             // argument overwrites only a same-second clash.
-            _csv = new StreamWriter(Path.Combine(dir, file), false, new UTF8Encoding(false));
+            // A folder or file that cannot be opened ends the session it just began.
+            try { Directory.CreateDirectory(dir); _csv = new StreamWriter(Path.Combine(dir, file), false, new UTF8Encoding(false)); }
+            catch (Exception e) { Close(); return "no se pudo abrir el archivo del benchmark: " + e.Message; }
             _csv.WriteLine(BenchReport.FrameHeader);
             SetPose(0f);
             SweepActive = true;

@@ -33,6 +33,7 @@ namespace TALRONOR.Perf.Runtime
         private RenderOverrides _overrides;
         private AbRun _ab;
         private bool _overlay;
+        private EventHandler _onShadowBudget;
         private Vector2 _overlaySize;
         private GUIStyle _style;
         private float _nextOverlay;
@@ -60,7 +61,8 @@ namespace TALRONOR.Perf.Runtime
             Counters.SetActive(PerfPlugin.On);
             // A new point-shadow budget only takes effect once the governor is invalidated and
             // recomputes on the next apply.
-            PerfPlugin.PointShadowBudget.SettingChanged += delegate { Shadows.Invalidate(); };
+            _onShadowBudget = delegate { Shadows.Invalidate(); };
+            PerfPlugin.PointShadowBudget.SettingChanged += _onShadowBudget;
             PerfPlugin.Enabled.SettingChanged += OnEnabledChanged;
             // The end-of-frame loop runs for the component's whole lifetime; Unity stops it when
             // the component is destroyed.
@@ -198,9 +200,10 @@ namespace TALRONOR.Perf.Runtime
         {
             try
             {
-                // Unsubscribing first keeps a late switch change from running the handler during
+                // Unsubscribing first keeps a late setting change from running a handler during
                 // teardown.
                 PerfPlugin.Enabled.SettingChanged -= OnEnabledChanged;
+                PerfPlugin.PointShadowBudget.SettingChanged -= _onShadowBudget;
                 Bench.Cancel("cerrando el juego");
                 Profiler.Stop();
                 _overrides.Dispose();
@@ -391,8 +394,9 @@ namespace TALRONOR.Perf.Runtime
                 Shadows.Invalidate();
                 Tweaks.Apply();
                 before = Capture(cam);
-                // A failure here is kept in error and printed from the finally block.
-                Toggles.Set(toggle, true, out error);
+                // A failure here is kept in error and printed from the finally block, and no
+                // second capture is taken.
+                if(!Toggles.Set(toggle, true, out error)) yield break;
                 Shadows.Invalidate();
                 Tweaks.Apply();
                 after = Capture(cam);
