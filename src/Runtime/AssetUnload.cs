@@ -52,14 +52,14 @@ namespace TALRONOR.Perf.Runtime
             Player player = Player.m_localPlayer;
             // No local player, or a teleport in progress, is treated like a loading screen, which
             // counts as a quiet moment.
-            bool inWorld = player == null || player.IsTeleporting();
+            bool loading = player == null || player.IsTeleporting();
             bool sleeping = player != null && player.IsSleeping();
             double idle = 0;
             // Idle time is seconds since the last input; any failure reading it counts as zero,
             // meaning not idle.
             try { if (ZInput.instance != null) idle = (DateTime.Now - ZInput.instance.GetLastInputTimer()).TotalSeconds; }
             catch (System.Exception) { idle = 0; }
-            return DeferPolicy.IsSafeMoment(Menu.IsVisible(), InventoryGui.IsVisible(), sleeping, inWorld, idle);
+            return DeferPolicy.IsSafeMoment(Menu.IsVisible(), InventoryGui.IsVisible(), sleeping, loading, idle);
         }
 
         // Memoria reservada por encima del 80 % de la memoria física del sistema.
