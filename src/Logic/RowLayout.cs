@@ -200,10 +200,10 @@ namespace TALRONOR.Perf.Logic
                     if (anchor.OverlapsX(o, Tolerance)) blocking.Add(o);
                 // For an empty column the anchor stands in as its only box.
                 if (blocking.Count == 0) blocking.Add(anchor); // columna libre
-                // The sort is by CenterY descending, so the last entry, held in top, is the lowest
-                // box of the column.
+                // The sort is by CenterY descending, so the last entry, held in lowest, is the
+                // lowest box of the column.
                 blocking.Sort((a, b) => b.CenterY.CompareTo(a.CenterY));
-                Box top = blocking[blocking.Count - 1];
+                Box lowest = blocking[blocking.Count - 1];
 
                 float spacing = float.MaxValue;
                 for (int j = 1; j < blocking.Count; j++)
@@ -221,7 +221,7 @@ namespace TALRONOR.Perf.Logic
 
                 // The candidate is aligned to the left edge of the lowest box and centered one
                 // spacing below it, at the same size as row.
-                Box candidate = row.Offset(top.XMin - row.XMin, (top.CenterY - spacing) - row.CenterY);
+                Box candidate = row.Offset(lowest.XMin - row.XMin, (lowest.CenterY - spacing) - row.CenterY);
                 // The first column whose candidate fits the page and overlaps nothing wins. All
                 // boxes must be in the page's frame of reference.
                 if (candidate.Inside(page, Tolerance) && !OverlapsAny(candidate, others))
