@@ -377,22 +377,22 @@ namespace TALRONOR.Perf.Runtime
             {
                 // Dentro de un LayoutGroup: en el sitio que elige RowLayout entre los hijos ocupados.
                 var taken = new List<bool>();
-                var colums = new List<Transform>();
+                var children = new List<Transform>();
                 for (int i = 0; i < parent.childCount; i++)
                 {
                     var child = parent.GetChild(i);
                     if (child == go.transform) continue;
-                    colums.Add(child);
+                    children.Add(child);
                     // A slot counts as taken only if it is active and holds an active selectable.
                     taken.Add(child.gameObject.activeSelf && child.GetComponentInChildren<Selectable>(false) != null);
                 }
 
                 int at = RowLayout.InsertIndex(taken);
                 // Used only to describe the position in the log message.
-                var before = at > 0 && at - 1 < colums.Count ? colums[at - 1] : null;
+                var before = at > 0 && at - 1 < children.Count ? children[at - 1] : null;
 
                 // An index past the known children places the row last.
-                go.transform.SetSiblingIndex(at < colums.Count ? colums[at].GetSiblingIndex() : parent.childCount - 1);
+                go.transform.SetSiblingIndex(at < children.Count ? children[at].GetSiblingIndex() : parent.childCount - 1);
                 // Forces the layout now, so the boxes checked below use the final positions.
                 LayoutRebuilder.ForceRebuildLayoutImmediate(parentRt);
                 where = $"{(layout is GridLayoutGroup ? "cuadrícula" : "lista")} de '{parent.gameObject.name}', " +
