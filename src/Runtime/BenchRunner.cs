@@ -249,11 +249,11 @@ namespace TALRONOR.Perf.Runtime
         // Pose de la cámara a los t segundos de medición.
         private void SetPose(float t)
         {
-            float oy, op;
+            float yawOffset, pitch;
             // Sweep gives offsets relative to the point's saved yaw; pitch is absolute.
-            BenchPlan.Sweep(t, _plan.MeasureSeconds, out oy, out op);
-            SweepYaw = _point.Yaw + oy;
-            SweepPitch = op;
+            BenchPlan.Sweep(t, _plan.MeasureSeconds, out yawOffset, out pitch);
+            SweepYaw = _point.Yaw + yawOffset;
+            SweepPitch = pitch;
         }
 
         private static string Safe(string s)
