@@ -88,7 +88,7 @@ namespace TALRONOR.Perf.Runtime
                         foreach (string h in ctl.Toggles.Help()) t.AddString(h);
                         return;
                     }
-                    if (!BenchRunner.TryGetPoint(args.Args[3], out BenchPoint ap))
+                    if (!BenchRunner.TryGetPoint(args.Args[3], out BenchPoint abPoint))
                     { t.AddString("no hay un punto «" + args.Args[3] + "» (talronor_perf bench marcar " + args.Args[3] + ")."); return; }
                     // A seconds value that will not parse falls back to 20 instead of failing the
                     // command.
@@ -98,7 +98,7 @@ namespace TALRONOR.Perf.Runtime
                     int rounds = args.Length > 5 ? (int)ParseFloat(args.Args[5], 1f) : 1;
                     // The toggle code is passed as typed; StartAb returns the text to show in the
                     // console.
-                    t.AddString(ctl.StartAb(args.Args[2], ap, abSeconds, Math.Max(1, Math.Min(5, rounds))));
+                    t.AddString(ctl.StartAb(args.Args[2], abPoint, abSeconds, Math.Max(1, Math.Min(5, rounds))));
                     return;
                 case "diff":
                     t.AddString(ctl.StartDiff(args.Length > 2 ? args.Args[2] : string.Empty));
