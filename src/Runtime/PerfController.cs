@@ -419,9 +419,9 @@ namespace TALRONOR.Perf.Runtime
             // RGBA32 has 4 bytes per pixel, e.g. 1920x1080 gives 8,294,400 bytes and 2,073,600
             // pixels.
             int total = a.Length / 4;
-            var amp = new Texture2D(before.width, before.height, TextureFormat.RGBA32, false);
-            amp.LoadRawTextureData(diff);
-            amp.Apply(false);
+            var mask = new Texture2D(before.width, before.height, TextureFormat.RGBA32, false);
+            mask.LoadRawTextureData(diff);
+            mask.Apply(false);
             var dir = Path.Combine(PerfPlugin.DataDir, "diff");
             Directory.CreateDirectory(dir);
             // The name stamp uses local time to the second, so two diffs of the same toggle in one
@@ -430,10 +430,10 @@ namespace TALRONOR.Perf.Runtime
                 CultureInfo.InvariantCulture));
             File.WriteAllBytes(stem + "_A.png", before.EncodeToPNG());
             File.WriteAllBytes(stem + "_B.png", after.EncodeToPNG());
-            File.WriteAllBytes(stem + "_dif.png", amp.EncodeToPNG());
+            File.WriteAllBytes(stem + "_dif.png", mask.EncodeToPNG());
             Destroy(before);
             Destroy(after);
-            Destroy(amp);
+            Destroy(mask);
             // For example 20,736 differing pixels out of 2,073,600 gives 1.00 %.
             double pct = total > 0 ? different * 100.0 / total : 0.0;
             Notify("talronor.perf diff " + toggle + ": "
