@@ -259,7 +259,7 @@ namespace TALRONOR.Perf.Runtime
         // Un renderer es un draw-call potencial; las celdas dejan ver DÓNDE se acumula.
         private static void WriteCells(StringBuilder sb, Vector3 center, float radius, float cell)
         {
-            var piezas = new Dictionary<Vector3Int, int[]>();   // celda → [piezas, renderers]
+            var perCell = new Dictionary<Vector3Int, int[]>();   // celda → [piezas, renderers]
             var materiales = new HashSet<Material>();
             int pieces = 0, renderers = 0, withBlock = 0, instanceMats = 0, lodGroups = 0;
             foreach (WearNTear wnt in WearNTear.GetAllInstances())
@@ -273,7 +273,7 @@ namespace TALRONOR.Perf.Runtime
                 // gives -1, not 0, and x = 17 gives 1.
                 var key = new Vector3Int(Mathf.FloorToInt(p.x / cell), Mathf.FloorToInt(p.y / cell), Mathf.FloorToInt(p.z / cell));
                 int[] cuenta;
-                if (!piezas.TryGetValue(key, out cuenta)) { cuenta = new int[2]; piezas[key] = cuenta; }
+                if (!perCell.TryGetValue(key, out cuenta)) { cuenta = new int[2]; perCell[key] = cuenta; }
                 cuenta[0]++;
                 // Only active objects count (false), unlike the CSV, which includes inactive ones.
                 lodGroups += wnt.GetComponentsInChildren<LODGroup>(false).Length;
@@ -298,9 +298,9 @@ namespace TALRONOR.Perf.Runtime
                           + " · materiales distintos " + materiales.Count
                           + " · renderers con property block " + withBlock
                           + " · materiales propios \"(Instance)\" " + instanceMats);
-            sb.AppendLine("celdas con piezas: " + piezas.Count + " (las 15 más cargadas: celda → piezas / renderers)");
+            sb.AppendLine("celdas con piezas: " + perCell.Count + " (las 15 más cargadas: celda → piezas / renderers)");
             // Sorted by renderers, not by pieces; ties are left in the dictionary's order.
-            foreach (KeyValuePair<Vector3Int, int[]> c in piezas.OrderByDescending(k => k.Value[1]).Take(15))
+            foreach (KeyValuePair<Vector3Int, int[]> c in perCell.OrderByDescending(k => k.Value[1]).Take(15))
             {
                 sb.AppendLine("  " + c.Key + " → " + c.Value[0] + " / " + c.Value[1]);
             }
