@@ -53,7 +53,7 @@ namespace TALRONOR.Perf.Logic
         {
             // The cap is in objects: seconds × 10 × tick rate. For example, 2 s at 30 passes per
             // second gives 600.
-            return Math.Max(0.0, maxExtraDelaySeconds) * 10.0 * _tickRate;
+            return Math.Max(0.0, maxExtraDelaySeconds) * VanillaMinPerTick * _tickRate;
         }
 
         /// <summary>
